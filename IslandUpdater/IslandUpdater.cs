@@ -23,19 +23,19 @@ internal class IslandUpdater {
     private static bool Enabled { get { return !File.Exists(Path.Combine(Cache, "disabled")); } }
 
     private static HttpWebRequest Request(string url) {
-        Uri p = new Uri(url);
+        Uri uri = new Uri(url);
         // Only HTTPS on port 443 to the fixed host, with no user info, is accepted; any other URL
         // throws before a request object exists.
-        if (p.Scheme != "https" || p.Host != Host || p.Port != 443 || !string.IsNullOrEmpty(p.UserInfo))
+        if (uri.Scheme != "https" || uri.Host != Host || uri.Port != 443 || !string.IsNullOrEmpty(uri.UserInfo))
             throw new Exception("Недопустимый адрес обновления");
-        HttpWebRequest q = (HttpWebRequest)WebRequest.Create(p);
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
         // Redirects are refused so every hop stays on the host, scheme and port checked above; a
         // redirect response surfaces as an error rather than being followed.
-        q.AllowAutoRedirect = false;
-        q.Timeout = 15000;
-        q.ReadWriteTimeout = 15000;
-        q.UserAgent = "IslandWork/" + Current;
-        return q;
+        request.AllowAutoRedirect = false;
+        request.Timeout = 15000;
+        request.ReadWriteTimeout = 15000;
+        request.UserAgent = "IslandWork/" + Current;
+        return request;
     }
 
     public static Dictionary<string, object> Verify(byte[] data) {
@@ -52,17 +52,17 @@ internal class IslandUpdater {
             // verifies; a missing "payload" or "signature" key throws from the dictionary lookup.
             if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), sig)) throw new Exception("Неверная подпись обновления");
         }
-        Dictionary<string, object> r = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
-        Version v = new Version((string)r["version"]);
-        long size = Convert.ToInt64(r["size"]);
-        string sha = (string)r["sha256"];
+        Dictionary<string, object> release = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
+        Version v = new Version((string)release["version"]);
+        long size = Convert.ToInt64(release["size"]);
+        string sha = (string)release["sha256"];
         // Size must be 1 byte to 150 MiB (157286400 bytes) and the hash exactly 64 lowercase hex
         // digits, because Fetch compares it with a lowercase string.
         if (size <= 0 || size > 150L * 1024 * 1024 || !Regex.IsMatch(sha, "^[0-9a-f]{64}$")) throw new Exception("Неверные параметры обновления");
         // The request is built only to run the URL rules in Request; nothing is sent.
-        HttpWebRequest test = Request((string)r["url"]);
+        HttpWebRequest test = Request((string)release["url"]);
         if (!test.RequestUri.AbsolutePath.StartsWith("/releases/", StringComparison.Ordinal)) throw new Exception("Неверный путь обновления");
-        return r;
+        return release;
     }
 
     public static Dictionary<string, object> Check() {
@@ -115,13 +115,13 @@ internal class IslandUpdater {
         }
     }
     private static void Install() {
-        Dictionary<string, object> r = Check();
-        if (!Newer(r)) {
+        Dictionary<string, object> release = Check();
+        if (!Newer(release)) {
             MessageBox.Show("Установлена последняя версия Island (" + Current + ").", "Island");
             return;
         }
-        if (MessageBox.Show("Доступна версия " + r["version"] + ".\n\n" + r["notes"] + "\n\nСкачать и открыть установщик? Перед установкой закройте Island через трей. Настройки сохранятся.", "Обновление Island", MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes) return;
-        string path = Fetch(r);
+        if (MessageBox.Show("Доступна версия " + release["version"] + ".\n\n" + release["notes"] + "\n\nСкачать и открыть установщик? Перед установкой закройте Island через трей. Настройки сохранятся.", "Обновление Island", MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes) return;
+        string path = Fetch(release);
         // The installer is pointed at the parent of this updater's folder, the same Root the app
         // is found under.
         ProcessStartInfo si = new ProcessStartInfo(path, "/DIR=\"" + Root + "\"");
@@ -167,12 +167,12 @@ internal class IslandUpdater {
                 if (!mine) return;
                 // The first check runs 25 s after start, then every 6 hours; the schedule advances
                 // before checking so a failing check does not retry every 2 s.
-                DateTime first = DateTime.UtcNow.AddSeconds(25);
+                DateTime next = DateTime.UtcNow.AddSeconds(25);
                 while (OwnerAlive(owner)) {
-                    if (DateTime.UtcNow >= first) {
-                        first = DateTime.UtcNow.AddHours(6);
+                    if (DateTime.UtcNow >= next) {
+                        next = DateTime.UtcNow.AddHours(6);
                         if (Enabled) {
-                            try { Dictionary<string, object> r = Check(); if (Newer(r)) Notify(r, owner); }
+                            try { Dictionary<string, object> release = Check(); if (Newer(release)) Notify(release, owner); }
                             catch { }
                         }
                     }
@@ -194,19 +194,19 @@ internal class IslandUpdater {
                 return 0;
             }
             if (args.Length == 1 && args[0] == "--check") {
-                Dictionary<string, object> r = Check();
-                Console.WriteLine(Json.Serialize(new { available = true, current = Current, newer = Newer(r), release = r, enabled = Enabled }));
+                Dictionary<string, object> release = Check();
+                Console.WriteLine(Json.Serialize(new { available = true, current = Current, newer = Newer(release), release = release, enabled = Enabled }));
                 return 0;
             }
             if (args.Length == 1 && args[0] == "--test-download") {
-                Dictionary<string, object> r = Check();
-                string f = Fetch(r); File.Delete(f);
+                Dictionary<string, object> release = Check();
+                string f = Fetch(release); File.Delete(f);
                 Console.WriteLine("PASS verified download, signature, size and SHA-256; no installer executed");
                 return 0;
             }
             if (args.Length == 2 && args[0] == "--verify") {
-                Dictionary<string, object> r = Verify(File.ReadAllBytes(args[1]));
-                Console.WriteLine(Json.Serialize(new { ok = true, release = r }));
+                Dictionary<string, object> release = Verify(File.ReadAllBytes(args[1]));
+                Console.WriteLine(Json.Serialize(new { ok = true, release = release }));
                 return 0;
             }
             if (args.Length == 1 && args[0] == "--install") {
