@@ -12,7 +12,7 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-// Verified updater for Island. Agent never overwrites a running executable:
+// Verified updater for Island. It never overwrites a running executable:
 // it downloads the Inno installer and launches it.
 internal class IslandUpdater {
     public const string Current = "1.2.10.17";
@@ -84,7 +84,7 @@ internal class IslandUpdater {
         Directory.CreateDirectory(Cache);
         // A fresh GUID in the name together with CreateNew means an older or concurrent download
         // is never reused or overwritten.
-        string path = Path.Combine(Cache, "Island-Setup-" + (string)release["version"] + "-" + Guid.NewGuid().ToString("N") + ".exe");
+        string path = Path.Combine(Cache, "Island-Setup-" + release["version"] + "-" + Guid.NewGuid().ToString("N") + ".exe");
         long expected = Convert.ToInt64(release["size"]);
         long total = 0;
         try {
@@ -187,7 +187,7 @@ internal class IslandUpdater {
     static int Main(string[] args) {
         Console.OutputEncoding = new UTF8Encoding(false);
         // Only TLS 1.2 is enabled; on .NET 4.5 the default would not include it.
-        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         try {
             if (args.Length == 2 && args[0] == "--monitor") {
                 Monitor(Int32.Parse(args[1]));
